@@ -85,6 +85,10 @@ public sealed class OfflineLicenseDocument
     [JsonPropertyName("expires_at_utc")] public DateTimeOffset ExpiresAtUtc { get; init; }
 }
 
+public enum LicenseSource { Online, Offline }
+
+public enum SiteActivationOutcome { Activated, Locked, Inconclusive }
+
 /// <summary>Accès local déjà autorisé par le dernier contrôle serveur ou par une licence hors ligne.</summary>
 public sealed record LocalLicenseAccess(
     LicenseSource Source,
@@ -222,7 +226,7 @@ public sealed class LicenseService
                 device_id = DeviceIdentity.GetActivationDeviceId()
             });
 
-            using var request = new HttpRequestMessage(HttpMethod.Post, ActivationStatusUrl)
+            using var request = new HttpRequestMessage(HttpMethod.Post, Environment.GetEnvironmentVariable("DORBETEC_ACTIVATION_URL") ?? ActivationStatusUrl)
             {
                 Content = new StringContent(requestBody, Encoding.UTF8, "application/json")
             };

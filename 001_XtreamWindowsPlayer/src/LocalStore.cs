@@ -69,3 +69,8 @@ public sealed class LocalStore
             File.Delete(LegacyPathFile);
     }
 }
+
+/// <summary>Réglages du lecteur enregistrés par LocalStore.</summary>
+public sealed class AppSettings
+{
+}
