@@ -234,8 +234,9 @@ internal class MicaHelper
 
     public static void RemoveAccentOnThisWindow(nint hWnd)
     {
-        // DWM_COLOR_NONE asks DWM to draw no caption colour at all.
-        uint invisible = DWM_COLOR_NONE;
+        // DWM_COLOR_NONE is only valid for the border, so the caption goes back to the system
+        // default colour.
+        uint invisible = DWM_COLOR_DEFAULT;
         DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, ref invisible, 4);
     }
 
@@ -243,13 +244,14 @@ internal class MicaHelper
     {
         if (useDarkTheme)
         {
-            // In dark mode the caption and its text are both set to black before dark mode is
+            // In dark mode the caption is set to black and its text to white before dark mode is
             // switched on, so a dark window does not first show a bright title bar.
             int color = 0x000000; // Black
             // Set title bar color to black
             DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, ref color, sizeof(int));
-            // Set title text color to black
-            DwmSetWindowAttribute(hwnd, DWMWA_TEXT_COLOR, ref color, sizeof(int));
+            // Set title text color to white
+            int textColor = 0xFFFFFF; // White
+            DwmSetWindowAttribute(hwnd, DWMWA_TEXT_COLOR, ref textColor, sizeof(int));
         }
         SetWindowAttribute(hwnd,
             DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useDarkTheme ? 1 : 0);
