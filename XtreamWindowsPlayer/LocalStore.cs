@@ -16,8 +16,8 @@ public sealed class LocalStore
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "XtreamWindowsPlayer");
 
-    private static readonly string PathFile = Path.Combine(Folder, "settings.dat");
-    private static readonly string LegacyPathFile = Path.Combine(Folder, "settings.json");
+    private static readonly string SettingsPath = Path.Combine(Folder, "settings.dat");
+    private static readonly string LegacySettingsPath = Path.Combine(Folder, "settings.json");
 
     private readonly JsonSerializerOptions _options = new()
     {
@@ -30,18 +30,18 @@ public sealed class LocalStore
         {
             // The encrypted file takes precedence. If it exists but cannot be decrypted, the
             // legacy file is not tried and defaults are returned.
-            if (File.Exists(PathFile))
+            if (File.Exists(SettingsPath))
             {
-                var text = await File.ReadAllTextAsync(PathFile);
+                var text = await File.ReadAllTextAsync(SettingsPath);
                 var protectedPayload = Convert.FromBase64String(text);
                 var payload = ProtectedData.Unprotect(protectedPayload, null, DataProtectionScope.CurrentUser);
                 return JsonSerializer.Deserialize<AppSettings>(Encoding.UTF8.GetString(payload)) ?? new AppSettings();
             }
 
             // Migration sans perdre le réglage précédent.
-            if (File.Exists(LegacyPathFile))
+            if (File.Exists(LegacySettingsPath))
             {
-                var text = await File.ReadAllTextAsync(LegacyPathFile);
+                var text = await File.ReadAllTextAsync(LegacySettingsPath);
                 // The legacy file is plain JSON with no DPAPI layer.
                 return JsonSerializer.Deserialize<AppSettings>(text) ?? new AppSettings();
             }
@@ -61,12 +61,12 @@ public sealed class LocalStore
         var plain = JsonSerializer.Serialize(data, _options);
         var protectedPayload = ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), null, DataProtectionScope.CurrentUser);
         // DPAPI output is binary, so it is stored as Base64 text, which LoadAsync decodes.
-        await File.WriteAllTextAsync(PathFile, Convert.ToBase64String(protectedPayload));
+        await File.WriteAllTextAsync(SettingsPath, Convert.ToBase64String(protectedPayload));
 
         // The plain-text copy is deleted only after the encrypted save succeeds, so a failed write
         // never loses the settings.
-        if (File.Exists(LegacyPathFile))
-            File.Delete(LegacyPathFile);
+        if (File.Exists(LegacySettingsPath))
+            File.Delete(LegacySettingsPath);
     }
 }
 

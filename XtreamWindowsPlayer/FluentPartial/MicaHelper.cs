@@ -201,43 +201,42 @@ internal class MicaHelper
         if (Environment.OSVersion.Version.Build < 22000)
             return;
 
-        uint c;
-        Color color0 = new Color();
+        uint colorRef;
+        Color color = new Color();
         // The same value goes to R, G and B, so the caption is grey: 243 gives 0x00F3F3F3 for
         // light and 32 gives 0x00202020 for dark.
-        byte c0 = 243;
+        byte shade = 243;
         if (isDark)
-            c0 = 32;
-        color0.R = c0;
-        color0.G = c0;
-        color0.B = c0;
+            shade = 32;
+        color.R = shade;
+        color.G = shade;
+        color.B = shade;
         // ABGR => 0xAABBGGRR
-        c = 0x00FFFFFFu & color0.R; // c = 0x000000RR;
-        c |= 0x00FFFFFF & ((uint)color0.G << 8); // c |= 0x0000GG00;
-        c |= 0x00FFFFFF & ((uint)color0.B << 16); // c |= 0x00BB0000;
-        // c => 0x00BBGGRR
+        colorRef = 0x00FFFFFFu & color.R; // colorRef = 0x000000RR;
+        colorRef |= 0x00FFFFFF & ((uint)color.G << 8); // colorRef |= 0x0000GG00;
+        colorRef |= 0x00FFFFFF & ((uint)color.B << 16); // colorRef |= 0x00BB0000;
+        // colorRef => 0x00BBGGRR
 
-        DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, ref c, (uint)Marshal.SizeOf(c));
+        DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, ref colorRef, (uint)Marshal.SizeOf(colorRef));
     }
-    public static void SetCaptionColor(nint hWnd, Color borderColor)
+    public static void SetCaptionColor(nint hWnd, Color captionColor)
     {
         if (Environment.OSVersion.Version.Build < 22000)
             return;
 
-        uint c;
         // The colour argument is not read; the caption is always set to 0x00FFFFFF, which is
         // white.
-        c = 0x00FFFFFF;
+        uint colorRef = 0x00FFFFFF;
 
-        DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, ref c, (uint)Marshal.SizeOf(c));
+        DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, ref colorRef, (uint)Marshal.SizeOf(colorRef));
     }
 
     public static void RemoveAccentOnThisWindow(nint hWnd)
     {
         // DWM_COLOR_NONE is only valid for the border, so the caption goes back to the system
         // default colour.
-        uint invisible = DWM_COLOR_DEFAULT;
-        DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, ref invisible, 4);
+        uint defaultColor = DWM_COLOR_DEFAULT;
+        DwmSetWindowAttribute(hWnd, DWMWA_CAPTION_COLOR, ref defaultColor, 4);
     }
 
     internal static void PreventFlashbang(nint hwnd, bool useDarkTheme)
