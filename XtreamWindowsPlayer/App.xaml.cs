@@ -1,5 +1,4 @@
 using System.IO;
-using XtreamWindowsPlayer;
 using System.Windows;
 
 namespace XtreamWindowsPlayer;

@@ -73,17 +73,12 @@ internal class MicaHelper
 
     private static void EnableMica(nint winhandle, bool darkThemeEnabled)
     {
-        // The value 1 serves both as "on" for dark mode and as the Mica switch in the branches
-        // below.
-        int useMica = DwmValues.True;
-        int useDark = DwmValues.False;
-
         if (darkThemeEnabled)
             SetWindowAttribute(winhandle,
-                DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useMica);
+                DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, DwmValues.True);
         else
             SetWindowAttribute(winhandle,
-                DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useDark);
+                DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, DwmValues.False);
 
         Version version = Environment.OSVersion.Version;
         // Windows 11 reports Major 10, so the build number is what separates the versions; from
@@ -93,7 +88,7 @@ internal class MicaHelper
                 (int)BackdropType.Mica);
         else
             SetWindowAttribute(winhandle, DwmWindowAttribute.DWMWA_MICA_EFFECT,
-                useMica);
+                DwmValues.True);
     }
 
     public static void ApplyMica(nint winhandle, bool darkThemeEnabled = false)
@@ -126,11 +121,8 @@ internal class MicaHelper
 
     internal static void SetWindowLightOrDark(nint winhandle)
     {
-        int useMica = DwmValues.True;
-        int useDark = DwmValues.False;
-
             SetWindowAttribute(winhandle,
-            DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useDark);
+            DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, DwmValues.False);
 
     }
 
@@ -141,7 +133,7 @@ internal class MicaHelper
 
         // Dark mode is set before the backdrop so the backdrop is drawn with the matching theme.
         SetWindowAttribute(winhandle,
-            DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useDarkTheme ? 1 : 0);
+            DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useDarkTheme ? DwmValues.True : DwmValues.False);
         // If Windows 11 or later, give the proper system backdrop 
         // and gradient effect.
         if (SystemInfo.Version.Value >= VersionInfos.Windows11_OrGreater)
@@ -149,7 +141,7 @@ internal class MicaHelper
             SetWindowAttribute(winhandle, DwmWindowAttribute.DWMWA_SYSTEMBACKDROP_TYPE, (int)micaType);
             // The Mica attribute is set to 0 for non-Mica types so a Mica flag set earlier does
             // not linger.
-            SetWindowAttribute(winhandle, DwmWindowAttribute.DWMWA_MICA_EFFECT, micaType == BackdropType.Mica ? 1 : 0);
+            SetWindowAttribute(winhandle, DwmWindowAttribute.DWMWA_MICA_EFFECT, micaType == BackdropType.Mica ? DwmValues.True : DwmValues.False);
         }
         else
         {
@@ -253,7 +245,7 @@ internal class MicaHelper
             DwmSetWindowAttribute(hwnd, DWMWA_TEXT_COLOR, ref textColor, sizeof(int));
         }
         SetWindowAttribute(hwnd,
-            DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useDarkTheme ? 1 : 0);
+            DwmWindowAttribute.DWMWA_USE_IMMERSIVE_DARK_MODE, useDarkTheme ? DwmValues.True : DwmValues.False);
     }
 
 
